@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MivaVik;
+
+public partial class App : Application
+{
+}
