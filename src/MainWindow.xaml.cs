@@ -120,8 +120,7 @@ public partial class MainWindow
             SetStatus($"Hra nalezena ({source})", true);
             Log($"Nalezeno: {gamePath}");
             Log($"Paks: {paksPath}");
-            // This only ever enables Uninstall. It never disables it, so a path picked later
-            // without the patch leaves the button in its previous state.
+            // Uninstall follows whether the patch is in this Paks folder.
             CheckInstallState();
             InstallButton.IsEnabled = true;
         }
@@ -140,11 +139,9 @@ public partial class MainWindow
         // The literal must equal PatchPrefix + ".utoc". If either changes alone, an installed
         // patch is no longer recognised.
         var mainFile = Path.Combine(_paksPath, "GraveLayer-Windows_P.utoc");
-        if (File.Exists(mainFile))
-        {
+        UninstallButton.IsEnabled = File.Exists(mainFile);
+        if (UninstallButton.IsEnabled)
             Log("Překlad je již nainstalován.");
-            UninstallButton.IsEnabled = true;
-        }
     }
 
     private void BrowseButton_Click(object sender, RoutedEventArgs e)
