@@ -136,9 +136,7 @@ public partial class MainWindow
     private void CheckInstallState()
     {
         if (_paksPath == null) return;
-        // The literal must equal PatchPrefix + ".utoc". If either changes alone, an installed
-        // patch is no longer recognised.
-        var mainFile = Path.Combine(_paksPath, "GraveLayer-Windows_P.utoc");
+        var mainFile = Path.Combine(_paksPath, PatchPrefix + ".utoc");
         UninstallButton.IsEnabled = File.Exists(mainFile);
         if (UninstallButton.IsEnabled)
             Log("Překlad je již nainstalován.");
