@@ -87,7 +87,7 @@ public partial class MainWindow
     {
         try
         {
-            const string headerUrl = "https://shared.fastly.steamstatic.com/store_item_assets/steam/apps/3919360/e6e1d31ece7ef227107103841a83c8ac42d9589a/header.jpg";
+            var headerUrl = $"https://shared.fastly.steamstatic.com/store_item_assets/steam/apps/{SteamAppId}/e6e1d31ece7ef227107103841a83c8ac42d9589a/header.jpg";
             using var client = new HttpClient();
             client.Timeout = TimeSpan.FromSeconds(5);
             var bytes = await client.GetByteArrayAsync(headerUrl);
