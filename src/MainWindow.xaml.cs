@@ -27,9 +27,9 @@ public partial class MainWindow
         "patch.pak"
     };
 
-    // Patch file names as they must appear in the game's Paks folder
     private const int SteamAppId = 3919360;
     private const string PaksRelPath = @"GraveLayer\Content\Paks";
+    // Patch file names as they must appear in the game's Paks folder
     /// <summary>
     /// Install writes PatchPrefix plus each extension, and uninstall deletes the same three names,
     /// so both sides derive their file names from this prefix.
